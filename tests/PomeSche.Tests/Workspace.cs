@@ -3,6 +3,8 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using PomeSche.Stubs;
 using Xunit;
 
 // The program reads its settings from the current folder, which is one for the whole process.
@@ -18,6 +20,7 @@ namespace PomeSche.Tests
         public readonly string Root = Path.Combine(Path.GetTempPath(), "pomesche-" + Guid.NewGuid().ToString("N"));
         public readonly LogFile Log = new LogFile();
         readonly string PreviousDirectory = Directory.GetCurrentDirectory();
+        CalendarServer Server;
 
         public Workspace()
         {
@@ -65,6 +68,18 @@ namespace PomeSche.Tests
             return File.ReadAllText(path, ShiftJis).Replace("\r\n", "\n");
         }
 
+        // Starts the calendar stand-in on a free port with the given accounts; returns the feed's uri.
+        public string StartCalendar(string accounts)
+        {
+            string data = Path.Combine(Root, "calendar.xml");
+            File.WriteAllText(data, "<calendar xmlns='http://www.w3.org/2005/Atom' xmlns:gd='http://schemas.google.com/g/2005'>"
+                + accounts + "</calendar>");
+            int port = FreePort();
+            Server = new CalendarServer(port, data);
+            new Thread(Server.Serve) { IsBackground = true }.Start();
+            return "http://127.0.0.1:" + port + "/calendar/feeds/default/private/full";
+        }
+
         public static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -77,6 +92,10 @@ namespace PomeSche.Tests
         public void Dispose()
         {
             Log.Close();
+            if (Server != null)
+            {
+                Server.Stop();
+            }
             Directory.SetCurrentDirectory(PreviousDirectory);
             Directory.Delete(Root, true);
         }
