@@ -13,7 +13,7 @@ namespace PomeSche.Tests
         static string[] Files(string folder)
         {
             return Directory.GetFiles(folder, "*", SearchOption.AllDirectories)
-                .Select(f => f.Substring(folder.Length + 1).Replace('\\', '/')).OrderBy(f => f).ToArray();
+                .Select(f => f.Substring(folder.Length + 1)).OrderBy(f => f).ToArray();
         }
 
         [Fact]
