@@ -330,7 +330,7 @@ namespace PomeSche
                         int intMonth = 0;
                         if (boolCheck)
                         {
-                            intMonth = int.Parse(Path.GetFileName(chkSubDir));
+                            int.TryParse(Path.GetFileName(chkSubDir), out intMonth);
                         }
 
                         if (!boolCheck || (boolCheck && intMonthFrom <= intMonth && intMonth <= intMonthTo))
@@ -979,7 +979,7 @@ namespace PomeSche
 
                         sw.WriteLine(strWrite);
 
-                        if (tmpEvent.Where != "")
+                        if (tmpEvent.Where != null && tmpEvent.Where != "")
                         {
                             strWrite = WhereHeader + " " + tmpEvent.Where;
                             sw.WriteLine(strWrite);

@@ -130,12 +130,6 @@ namespace PomeSche.Stubs
                     status.SetAttribute("value", GDataNamespace + "#event.confirmed");
                     entry.AppendChild(status);
                 }
-                if (entry.SelectSingleNode("gd:where", Ns) == null)
-                {
-                    XmlElement where = feed.CreateElement("gd", "where", GDataNamespace);
-                    where.SetAttribute("valueString", "");
-                    entry.AppendChild(where);
-                }
 
                 root.AppendChild(entry);
                 count++;

@@ -53,6 +53,7 @@ namespace PomeSche.Tests
                 Workspace.WriteMemo(work.Pc("20121205.txt"), "before\n" + Block + "after\n");
                 Workspace.WriteMemo(work.Pc("20121206.txt"), Block);
                 Workspace.WriteMemo(work.Pc("20121130.txt"), Block);
+                Directory.CreateDirectory(Path.Combine(work.Root, "pc", "old"));
 
                 TextFile text = new TextFile(work.Log, config);
                 Assert.True(new PartialData(work.Log, config).DeleteEventBlock(text.GetList(config.PC_ROOT, TextFile.CHECK_MODE_GET)));
