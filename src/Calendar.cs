@@ -26,27 +26,27 @@ namespace PomeSche
         {
             try
             {
-                EventQuery queeryCal = new EventQuery();
-                queeryCal.Uri = new Uri(Config.URI);
-                queeryCal.StartTime = Config.GET_FROM;
-                queeryCal.EndTime = Config.GET_TO;
-                queeryCal.NumberToRetrieve = Config.RETRIEVE;
+                EventQuery queryCal = new EventQuery();
+                queryCal.Uri = new Uri(Config.URI);
+                queryCal.StartTime = Config.GET_FROM;
+                queryCal.EndTime = Config.GET_TO;
+                queryCal.NumberToRetrieve = Config.RETRIEVE;
 
-                Log.Output("| 取得対象期間(開始) : " + queeryCal.StartTime.ToString("yyyy/MM/dd"));
-                Log.Output("| 取得対象期間(終了) : " + queeryCal.EndTime.ToString("yyyy/MM/dd"));
-                Log.Output("| 取得件数の上限     : " + queeryCal.NumberToRetrieve);
+                Log.Output("| 取得対象期間(開始) : " + queryCal.StartTime.ToString("yyyy/MM/dd"));
+                Log.Output("| 取得対象期間(終了) : " + queryCal.EndTime.ToString("yyyy/MM/dd"));
+                Log.Output("| 取得件数の上限     : " + queryCal.NumberToRetrieve);
 
                 foreach (AccountData tAccount in Config.Account)
                 {
                     if (tAccount.Enable)
                     {
-                        CalendarService calCal = new CalendarService(Config.ApplicationName);
+                        CalendarService serviceCal = new CalendarService(Config.ApplicationName);
 
                         Log.Output("| アカウント         : " + tAccount.Name);
 
-                        calCal.setUserCredentials(tAccount.Name, tAccount.Password);
+                        serviceCal.setUserCredentials(tAccount.Name, tAccount.Password);
 
-                        if (!Events.Add(calCal.Query(queeryCal), tAccount.Name))
+                        if (!Events.Add(serviceCal.Query(queryCal), tAccount.Name))
                         {
                             Log.Output("Calendar :: GetItems カレンダー情報取得に失敗しました。", LogFile.LEVEL_ERROR);
                             return false;

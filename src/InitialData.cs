@@ -102,7 +102,7 @@ namespace PomeSche
             bool    b_Calendar      = false;
             bool    b_Log           = false;
             bool    b_Account       = false;
-            bool    b_VaildAccount  = false;
+            bool    b_ValidAccount  = false;
 
             int CurrentAccount = 0;
 
@@ -242,7 +242,7 @@ namespace PomeSche
                             if(!Account[CurrentAccount].Enable
                                 && Account[CurrentAccount].Name != "" && Account[CurrentAccount].Password != "") {
                                 Account[CurrentAccount].Enable = true;
-                                b_VaildAccount = true;
+                                b_ValidAccount = true;
                             }
                             b_Account = false;
                         }
@@ -265,7 +265,7 @@ namespace PomeSche
                     this.Enable = false;
                     return;
                 }
-                if(!b_VaildAccount) {
+                if(!b_ValidAccount) {
                     Log.Output("InitialData :: InitialData 有効なアカウント情報が取得できませんでした。", LogFile.LEVEL_ERROR);
                     this.Enable = false;
                     return;

@@ -31,11 +31,11 @@ namespace PomeSche
 
             TextFile pText = new TextFile(pLog, pInitial);
 
-            TextFileList[] arrLocalFile1 = pText.GetList(pInitial.POMERA_ROOT);
+            TextFileList[] arrPomeraFile = pText.GetList(pInitial.POMERA_ROOT);
 
             try
             {
-                pText.CopyNewFile(arrLocalFile1, pInitial.PC_ROOT);
+                pText.CopyNewFile(arrPomeraFile, pInitial.PC_ROOT);
             }
             catch (Exception ex)
             {
@@ -50,8 +50,8 @@ namespace PomeSche
 
             PartialData pPartial = new PartialData(pLog, pInitial);
 
-            TextFileList[] arrLocalFile2 = pText.GetList(pInitial.PC_ROOT, TextFile.CHECK_MODE_GET);
-            if (!pPartial.DeleteEventBlock(arrLocalFile2))
+            TextFileList[] arrGetRangeFile = pText.GetList(pInitial.PC_ROOT, TextFile.CHECK_MODE_GET);
+            if (!pPartial.DeleteEventBlock(arrGetRangeFile))
             {
                 pLog.Output(pTask + "に失敗しました。", LogFile.LEVEL_ERROR);
                 pLog.Close();
@@ -106,11 +106,11 @@ namespace PomeSche
             pLog.Output("| 転送対象期間(開始) : " + pInitial.TRANSFER_FROM.ToString("yyyy/MM/dd"));
             pLog.Output("| 転送対象期間(終了) : " + pInitial.TRANSFER_TO.ToString("yyyy/MM/dd"));
 
-            TextFileList[] arrLocalFile3 = pText.GetList(pInitial.PC_ROOT, TextFile.CHECK_MODE_TRANSFER);
+            TextFileList[] arrTransferFile = pText.GetList(pInitial.PC_ROOT, TextFile.CHECK_MODE_TRANSFER);
 
             try
             {
-                pText.CopyNewFile(arrLocalFile3, pInitial.POMERA_ROOT, pInitial.MAX_FILES);
+                pText.CopyNewFile(arrTransferFile, pInitial.POMERA_ROOT, pInitial.MAX_FILES);
             }
             catch (Exception ex)
             {
