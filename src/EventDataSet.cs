@@ -163,8 +163,7 @@ namespace PomeSche
                 }
             }
 
-            EventData eNull = new EventData();
-            return eNull;
+            return new EventData();
         }
 
         //配列から指定の日付のデータを返す

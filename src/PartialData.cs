@@ -71,8 +71,7 @@ namespace PomeSche
                     {
                         DateTime dtmTarget = DateTime.ParseExact(arrDateValues[i], "yyyyMMdd", null);
 
-                        if (DateTime.ParseExact(arrDateValues[i], "yyyyMMdd", null) < Config.GET_FROM
-                            || Config.GET_TO < DateTime.ParseExact(arrDateValues[i], "yyyyMMdd", null))
+                        if (dtmTarget < Config.GET_FROM || Config.GET_TO < dtmTarget)
                         {
                             if (!DeleteEventBlock(FileNameTemp))
                             {
@@ -174,7 +173,6 @@ namespace PomeSche
 
             foreach (TextFileList targetFile in TargetFiles)
             {
-                System.Collections.ArrayList arrFile = new System.Collections.ArrayList();
                 string tmp = "";
                 bool Enable = false;
 
@@ -289,7 +287,6 @@ namespace PomeSche
 
             try
             {
-                EventData work = InitializeEventData();
                 StreamReader sr = new StreamReader(TargetFile, Encoding.GetEncoding("shift_jis"));
 
                 while ((tmp = sr.ReadLine()) != null)

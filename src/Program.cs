@@ -9,7 +9,6 @@ namespace PomeSche
             const int ERR_NONE = 0;
             const int ERR_EXIT = -1;
 
-            int intReturn = ERR_NONE;
             string pTask = "";
 
             LogFile pLog = new LogFile();
@@ -123,7 +122,7 @@ namespace PomeSche
             pLog.Output("終了");
             pLog.Close();
 
-            return intReturn;
+            return ERR_NONE;
         }
     }
 }
